@@ -49,13 +49,16 @@ namespace KBiProdiServer
             return server;
         }
 
-        /// <summary>Stops listening and closes every open connection, so clients see a lost connection.</summary>
+        /// <summary>Stops listening and resets every open connection, so clients see a lost connection.</summary>
         public void Stop()
         {
             listener.Stop();
             lock (clients)
                 foreach (var client in clients)
+                {
+                    client.LingerState = new LingerOption(true, 0); // reset: the connection is lost, not ended
                     client.Close();
+                }
             lock (Db)
                 Db.Close();
         }

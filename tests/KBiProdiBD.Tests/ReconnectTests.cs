@@ -1,0 +1,39 @@
+using System.Runtime.InteropServices;
+using Xunit;
+
+/// <summary>Lost connections: each test restarts its own stand-in on the same port.</summary>
+public class ReconnectTests
+{
+    const string Inactivity = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+
+    [Fact]
+    public void RetryingMembersReconnectAndLogInAgain()
+    {
+        using var standIn = new StandIn();
+        var kbi = standIn.LoggedIn();
+        object parameters = System.DBNull.Value, ownerData = null;
+
+        standIn.Restart();
+        kbi.AS_GetRecords("EMPLEADOS", -1, out int recsOut, 0, null, ref parameters, ref ownerData);
+        Assert.Equal(3, recsOut);
+
+        standIn.Restart();
+        Assert.Matches(@"^System\.ServiceModel\.\w+Exception" + Inactivity + "$",
+            Assert.Throws<COMException>(() => kbi.Generic(new object[] { "USUARIO" }, out _)).Message);
+        parameters = new object[] { 20, "Veinte" };
+        Assert.Throws<COMException>(() => kbi.AS_Execute("EMPLEADOS", "INSERT INTO EMPLEADOS VALUES (@1, @2)", ref parameters, ref ownerData));
+
+        Assert.Equal(0, kbi.EjecutarSQL(new object[] { "SELECT COUNT(*) FROM EMPLEADOS WHERE CODIGO = 20" }, out object rows, out _));
+        Assert.Equal(new object[] { new object[] { 0L } }, rows);
+    }
+
+    [Fact]
+    public void DisposeAbortsAFaultedChannel()
+    {
+        using var standIn = new StandIn();
+        var kbi = standIn.LoggedIn();
+        standIn.Server.Stop();
+        Assert.Throws<COMException>(() => kbi.BuscarFechaServidor());
+        kbi.Dispose();
+    }
+}
