@@ -48,6 +48,13 @@ namespace KBiProdiServer
             }
         }
 
+        /// <summary>Runs the SQL with the values bound as @1, @2, ... and returns the number of rows it changed.</summary>
+        int Execute(string sql, IEnumerable<object> values)
+        {
+            using (var command = Command(sql, values))
+                return command.ExecuteNonQuery();
+        }
+
         SqliteCommand Command(string sql, IEnumerable<object> values)
         {
             var command = new SqliteCommand(sql, server.Db);
@@ -152,8 +159,7 @@ namespace KBiProdiServer
                 try
                 {
                     string values = string.Join(", ", row.Select((value, i) => "@" + (i + 1)));
-                    using (var command = Command("INSERT INTO " + Table(ProviderName) + " VALUES (" + values + ")", row))
-                        command.ExecuteNonQuery();
+                    Execute("INSERT INTO " + Table(ProviderName) + " VALUES (" + values + ")", row);
                 }
                 catch (SqliteException ex)
                 {
@@ -166,16 +172,14 @@ namespace KBiProdiServer
 
         public void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData)
         {
-            using (var command = Command(CommandText, Params as object[] ?? new[] { Params }))
-                Params = command.ExecuteNonQuery();
+            Params = Execute(CommandText, Params as object[] ?? new[] { Params });
         }
 
         public void ActualizarSalidas(string pStCodProg)
         {
             if (Query("SELECT CODIGO FROM PROGRAMAS WHERE CODIGO = @1", new[] { pStCodProg }).Length == 0)
                 throw new ArgumentException("El programa " + pStCodProg + " no existe");
-            using (var command = Command("INSERT INTO SALIDAS (USUARIO, PROGRAMA, FECHA) VALUES (@1, @2, @3)", new object[] { user, pStCodProg, DateTime.Now }))
-                command.ExecuteNonQuery();
+            Execute("INSERT INTO SALIDAS (USUARIO, PROGRAMA, FECHA) VALUES (@1, @2, @3)", new object[] { user, pStCodProg, DateTime.Now });
         }
 
         public void BuscarPathProgramaArreglo(object[] pArrPrograma, string pStParams, string pStTipUsua, string pStCodUsua, out object[] pDataOUT)

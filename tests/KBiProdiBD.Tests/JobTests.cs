@@ -1,9 +1,8 @@
 using System;
-using System.Linq;
 using System.Runtime.InteropServices;
 using Xunit;
 
-/// <summary>The jobs that read from the stand-in, each through KBiProdi as a COM client uses it.</summary>
+/// <summary>The jobs, each through KBiProdi as a COM client uses it, against a shared stand-in.</summary>
 public class JobTests : IClassFixture<StandIn>
 {
     readonly StandIn standIn;
@@ -100,14 +99,14 @@ public class JobTests : IClassFixture<StandIn>
     public void RecordProgramExit()
     {
         var kbi = standIn.LoggedIn();
-        object[] Exits()
+        long Exits()
         {
             kbi.EjecutarSQL(new object[] { "SELECT COUNT(*) FROM SALIDAS WHERE USUARIO = 'admin' AND PROGRAMA = 'NOMINA'" }, out object rows, out _);
-            return (object[])((object[])rows)[0];
+            return (long)((object[])((object[])rows)[0])[0];
         }
-        long before = (long)Exits()[0];
+        long before = Exits();
         kbi.ActualizarSalidas("NOMINA");
-        Assert.Equal(before + 1, (long)Exits()[0]);
+        Assert.Equal(before + 1, Exits());
 
         Assert.Equal("El programa NADA no existe", Assert.Throws<COMException>(() => kbi.ActualizarSalidas("NADA")).Message);
     }
