@@ -47,9 +47,13 @@ namespace KBiProdiBD
             }
             catch (CommunicationException ex2)
             {
-                // Reconnects and retries once; if the retry also fails, that exception escapes
-                // this method unwrapped and not as a COMException.
+                // Reconnects, but sends the delta again only when the channel had already failed
+                // before this call; otherwise the server may have applied it before the connection
+                // was lost. If the retry also fails, that exception escapes this method unwrapped
+                // and not as a COMException.
                 InicializaServer();
+                if (!(ex2 is CommunicationObjectFaultedException))
+                    throw new COMException(ex2.GetType().FullName + ex2.Message);
                 object vReturn = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (vReturn == null)
                     return DBNull.Value;
@@ -58,12 +62,9 @@ namespace KBiProdiBD
             }
             catch (TimeoutException ex3)
             {
+                // The server may have applied the delta before the timeout, so it is not sent again.
                 InicializaServer();
-                object vReturn = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (vReturn == null)
-                    return DBNull.Value;
-                else
-                    return vReturn;
+                throw new COMException(ex3.GetType().FullName + ex3.Message);
             }
             catch (Exception ex)
             {
@@ -282,18 +283,17 @@ namespace KBiProdiBD
             }
             catch (CommunicationException ex2)
             {
-                // A lost connection during login is not thrown: the caller gets 0 and the message
-                // in p_txtError, and InicializaServer does not treat that as a failed login
-                // because it only checks for 1.
+                // A lost connection during login is not thrown: the caller gets 1, a failed login,
+                // and the message in p_txtError, which InicializaServer then reports.
                 p_data_out = 0;
                 p_txtError = ex2.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException ex3)
             {
                 p_data_out = 0;
                 p_txtError = ex3.Message;
-                return 0;
+                return 1;
             }
             catch (Exception ex)
             {
@@ -487,9 +487,12 @@ namespace KBiProdiBD
             }
             catch (CommunicationException ex2)
             {
-                // The whole call is repeated after a reconnect, so a statement that already ran on
-                // the server before the failure may run again.
+                // Reconnects, but sends the statement again only when the channel had already
+                // failed before this call; otherwise it may have run on the server before the
+                // connection was lost.
                 InicializaServer();
+                if (!(ex2 is CommunicationObjectFaultedException))
+                    throw new COMException(ex2.GetType().FullName + "  " + ex2.Message);
                 object[] arrDataIN = (object[])pDataIN;
                 object[] vDataOUT;
                 int intReturn = com.EjecutarSQL(arrDataIN, out vDataOUT, out pStError);
@@ -498,12 +501,9 @@ namespace KBiProdiBD
             }
             catch (TimeoutException ex3)
             {
+                // The statement may have run on the server before the timeout, so it is not sent again.
                 InicializaServer();
-                object[] arrDataIN = (object[])pDataIN;
-                object[] vDataOUT;
-                int intReturn = com.EjecutarSQL(arrDataIN, out vDataOUT, out pStError);
-                pDataOUT = vDataOUT;
-                return intReturn;
+                throw new COMException(ex3.GetType().FullName + "  " + ex3.Message);
             }
             catch (Exception ex)
             {
@@ -520,7 +520,7 @@ namespace KBiProdiBD
             // channel that failed cannot be reused, so the retry needs this new one.
             Set_Appserver(g_valueA, g_valueB);
             // Reconnecting replays the login with the credentials from the last ProgramLogin; a
-            // return of 1 means the login failed, so the caller sees the server's error text
+            // return of 1 means the login failed, so the caller sees the login's error text
             // rather than a second failure from the retry.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
@@ -535,6 +535,9 @@ namespace KBiProdiBD
         public void Set_Appserver(string valueA, string valueB) {
             g_valueA = valueA;
             g_valueB = valueB;
+            // The channel being replaced is released; one that failed can't be closed, so it is aborted.
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<IKBiProdiWCF>(valueA, valueB).Channel;
         }
 

@@ -53,14 +53,20 @@ namespace KBiProdiServer
         public void Stop()
         {
             listener.Stop();
+            Drop();
+            lock (Db)
+                Db.Close();
+        }
+
+        /// <summary>Resets every open connection, so clients see a lost connection; the database stays.</summary>
+        public void Drop()
+        {
             lock (clients)
                 foreach (var client in clients)
                 {
                     client.LingerState = new LingerOption(true, 0); // reset: the connection is lost, not ended
                     client.Close();
                 }
-            lock (Db)
-                Db.Close();
         }
 
         async Task AcceptAsync()

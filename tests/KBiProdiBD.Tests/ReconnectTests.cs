@@ -25,6 +25,15 @@ public class ReconnectTests
 
         Assert.Equal(0, kbi.EjecutarSQL(new object[] { "SELECT COUNT(*) FROM EMPLEADOS WHERE CODIGO = 20" }, out object rows, out _));
         Assert.Equal(new object[] { new object[] { 0L } }, rows);
+
+        // The connection is lost after the server has inserted the row: reported, not sent again.
+        standIn.Server.Db.CreateFunction("CORTAR", () => { standIn.Server.Drop(); return 0; });
+        kbi.EjecutarSQL(new object[] { "CREATE TRIGGER CORTE AFTER INSERT ON EMPLEADOS BEGIN SELECT CORTAR(); END" }, out _, out _);
+        Assert.Throws<COMException>(() => kbi.EjecutarSQL(new object[] { "INSERT INTO EMPLEADOS (NOMBRE) VALUES ('Nuevo')" }, out _, out _));
+        object delta = new object[] { new object[] { null, "Nuevo" } };
+        Assert.Throws<COMException>(() => kbi.AS_ApplyUpdates("EMPLEADOS", delta, 0, out _, ref ownerData));
+        kbi.EjecutarSQL(new object[] { "SELECT COUNT(*) FROM EMPLEADOS WHERE NOMBRE = 'Nuevo'" }, out rows, out _);
+        Assert.Equal(new object[] { new object[] { 2L } }, rows);
     }
 
     [Fact]
