@@ -10,7 +10,7 @@ namespace KBiProdiBD
     [ComVisible(true), Guid("035C78BE-BFA5-4ED7-A1BD-BD6244F14482")]
     public interface IKBiProdi
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();

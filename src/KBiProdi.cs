@@ -17,8 +17,8 @@ namespace KBiProdiBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
 
         string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
@@ -518,7 +518,7 @@ namespace KBiProdiBD
         {
             // Rebuilds the channel from the endpoint values kept by the last Set_Appserver call; a
             // channel that failed cannot be reused, so the retry needs this new one.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // Reconnecting replays the login with the credentials from the last ProgramLogin; a
             // return of 1 means the login failed, so the caller sees the login's error text
             // rather than a second failure from the retry.
@@ -532,13 +532,13 @@ namespace KBiProdiBD
         /// Must be called before any other member, since com stays null until then; the values are
         /// kept so the channel can be rebuilt after a failure.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB) {
-            g_valueA = valueA;
-            g_valueB = valueB;
+        public void Set_Appserver(string host, string port) {
+            g_host = host;
+            g_port = port;
             // The channel being replaced is released; one that failed can't be closed, so it is aborted.
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = new ServiceWrapper<IKBiProdiWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IKBiProdiWCF>(host, port).Channel;
         }
 
         
