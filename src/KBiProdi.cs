@@ -20,7 +20,7 @@ namespace KBiProdiBD
         private string g_host;
         private string g_port;
 
-        string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        string InactivityMessage = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         public KBiProdi() { }
 
@@ -153,7 +153,7 @@ namespace KBiProdiBD
             {
                 // Unlike a connection failure, a timeout here is not retried; the caller gets the
                 // inactivity message and must log in again.
-                throw new COMException(ex3.GetType().FullName + Message);
+                throw new COMException(ex3.GetType().FullName + InactivityMessage);
             }
             catch (Exception ex)
             {
@@ -178,7 +178,7 @@ namespace KBiProdiBD
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + Message);
+                throw new COMException(ex3.GetType().FullName + InactivityMessage);
             }
             catch (Exception ex)
             {
@@ -203,7 +203,7 @@ namespace KBiProdiBD
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + Message);
+                throw new COMException(ex3.GetType().FullName + InactivityMessage);
             }
             catch (Exception ex)
             {
@@ -228,7 +228,7 @@ namespace KBiProdiBD
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + Message);
+                throw new COMException(ex3.GetType().FullName + InactivityMessage);
             }
             catch (Exception ex)
             {
@@ -254,7 +254,7 @@ namespace KBiProdiBD
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + Message);
+                throw new COMException(ex3.GetType().FullName + InactivityMessage);
             }
             catch (Exception ex)
             {
@@ -331,11 +331,11 @@ namespace KBiProdiBD
             {
                 // Generic does not retry after a connection failure and reports the inactivity
                 // message instead of the channel's text.
-                throw new COMException(ex2.GetType().FullName + Message);
+                throw new COMException(ex2.GetType().FullName + InactivityMessage);
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + Message);
+                throw new COMException(ex3.GetType().FullName + InactivityMessage);
             }
             catch (Exception ex)
             {
@@ -355,11 +355,11 @@ namespace KBiProdiBD
             }
             catch (CommunicationException ex2)
             {
-                throw new COMException(ex2.GetType().FullName + "  " + Message);
+                throw new COMException(ex2.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + "  " + Message);
+                throw new COMException(ex3.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception ex)
             {
@@ -379,11 +379,11 @@ namespace KBiProdiBD
             }
             catch (CommunicationException ex2)
             {
-                throw new COMException(ex2.GetType().FullName + "  " + Message);
+                throw new COMException(ex2.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + "  " + Message);
+                throw new COMException(ex3.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception ex)
             {
@@ -407,11 +407,11 @@ namespace KBiProdiBD
             }
             catch (CommunicationException ex2)
             {
-                throw new COMException(ex2.GetType().FullName + "  " + Message);
+                throw new COMException(ex2.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + "  " + Message);
+                throw new COMException(ex3.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception ex)
             {
@@ -433,11 +433,11 @@ namespace KBiProdiBD
             }
             catch (CommunicationException ex2)
             {
-                throw new COMException(ex2.GetType().FullName + "  " + Message);
+                throw new COMException(ex2.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + "  " + Message);
+                throw new COMException(ex3.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception ex)
             {
@@ -458,11 +458,11 @@ namespace KBiProdiBD
             }
             catch (CommunicationException ex2)
             {
-                throw new COMException(ex2.GetType().FullName + "  " + Message);
+                throw new COMException(ex2.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException ex3)
             {
-                throw new COMException(ex3.GetType().FullName + "  " + Message);
+                throw new COMException(ex3.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception ex)
             {
