@@ -103,14 +103,14 @@ namespace KBiProdiBD
             {
                 throw new COMException(ex1.Message);
             }
-            catch (CommunicationException ex2)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 object vTemp = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref pArrayParams, ref OwnerData);
                 Params = "";
                 return vTemp;
             }
-            catch (TimeoutException ex3)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 object vTemp = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref pArrayParams, ref OwnerData);
@@ -144,7 +144,7 @@ namespace KBiProdiBD
             {
                 throw new COMException(ex1.Message);
             }
-            catch (CommunicationException ex2)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_DataRequest(ProviderName, pArrayData);
@@ -171,7 +171,7 @@ namespace KBiProdiBD
             {
                 throw new COMException(ex1.Message);
             }
-            catch (CommunicationException ex2)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetProviderNames();
@@ -196,7 +196,7 @@ namespace KBiProdiBD
             {
                 throw new COMException(ex1.Message);
             }
-            catch (CommunicationException ex2)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetParams(ProviderName, ref OwnerData);
@@ -221,7 +221,7 @@ namespace KBiProdiBD
             {
                 throw new COMException(ex1.Message);
             }
-            catch (CommunicationException ex2)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
