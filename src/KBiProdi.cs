@@ -83,7 +83,7 @@ namespace KBiProdiBD
             object[] pArrayParams;
             // The service only takes an object array, so a single value, or the empty string that
             // stands in for DBNull, is wrapped in an array of one.
-            if (Params is object[] && !(Params is System.DBNull))
+            if (Params is object[])
                 pArrayParams = (object[])Params;
             else
             {
