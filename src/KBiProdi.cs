@@ -424,8 +424,7 @@ namespace KBiProdiBD
             try
             {
                 object[] arrDataIN = (object[])pDataIN;
-                int intReturn = com.GenerarRMT(arrDataIN);
-                return intReturn;
+                return com.GenerarRMT(arrDataIN);
             }
             catch (FaultException ex1)
             {
