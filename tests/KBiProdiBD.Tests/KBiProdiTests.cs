@@ -2,12 +2,12 @@ using System;
 using System.Runtime.InteropServices;
 using Xunit;
 
-/// <summary>The jobs, each through KBiProdi as a COM client uses it, against a shared stand-in.</summary>
-public class JobTests : IClassFixture<StandIn>
+/// <summary>KBiProdi used as a COM client uses it, against a shared stand-in.</summary>
+public class KBiProdiTests : IClassFixture<StandIn>
 {
     readonly StandIn standIn;
 
-    public JobTests(StandIn standIn) { this.standIn = standIn; }
+    public KBiProdiTests(StandIn standIn) { this.standIn = standIn; }
 
     [Fact]
     public void LogIn()
