@@ -81,7 +81,7 @@ namespace KBiProdiServer
         string KeyColumn(string provider)
         {
             object ownerData = null;
-            return "\"" + (string)((object[])AS_GetParams(provider, ref ownerData))[0] + "\"";
+            return "\"" + ((object[])AS_GetParams(provider, ref ownerData))[0] + "\"";
         }
 
         public int ProgramLogin(object[] pDataIN, out object[] pDataOUT, out string pStError)
